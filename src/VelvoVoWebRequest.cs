@@ -13,20 +13,22 @@ namespace DalveRen
             request.Credentials = new NetworkCredential(thisusername, thispassword);
             request.PreAuthenticate = true;
 
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            Console.WriteLine(response.StatusDescription);
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            {
+                Console.WriteLine(response.StatusDescription);
 
-            // Process the reponse stream.
-            Stream stream = response.GetResponseStream();
-            StreamReader reader = new StreamReader(stream);
-            string responseFromServer = reader.ReadToEnd();
-            Console.WriteLine(responseFromServer);
+                // Process the reponse stream.
+                Stream stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                string responseFromServer = reader.ReadToEnd();
+                Console.WriteLine(responseFromServer);
 
-            // Cleaning up the streams.
-            reader.Close();
-            stream.Close();
-            response.Close();
-            return responseFromServer;
+                // Cleaning up the streams.
+                reader.Close();
+                stream.Close();
+                response.Close();
+                return responseFromServer;
+            }
         }
 
         public static string GetWebResponce(string username, string password, string url)
@@ -41,22 +43,24 @@ namespace DalveRen
             // Any non-success status makes GetResponse throw a WebException, so callers get an
             // exception rather than an error body. The cast holds only for http/https URLs; any
             // other scheme fails the cast.
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            Console.WriteLine(response.StatusDescription);
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            {
+                Console.WriteLine(response.StatusDescription);
 
-            // Process the reponse stream.
-            Stream stream = response.GetResponseStream();
-            // With no encoding given, the body is decoded as UTF-8 (or by BOM), whatever charset
-            // the response header names.
-            StreamReader reader = new StreamReader(stream);
-            string responseFromServer = reader.ReadToEnd();
-            Console.WriteLine(responseFromServer);
+                // Process the reponse stream.
+                Stream stream = response.GetResponseStream();
+                // With no encoding given, the body is decoded as UTF-8 (or by BOM), whatever charset
+                // the response header names.
+                StreamReader reader = new StreamReader(stream);
+                string responseFromServer = reader.ReadToEnd();
+                Console.WriteLine(responseFromServer);
 
-            // Cleaning up the streams.
-            reader.Close();
-            stream.Close();
-            response.Close();
-            return responseFromServer;
+                // Cleaning up the streams.
+                reader.Close();
+                stream.Close();
+                response.Close();
+                return responseFromServer;
+            }
         }
 
         public static JsonObjects.Instrument GetInstrument(SiteInfo siteInfo, string id)
@@ -98,12 +102,12 @@ namespace DalveRen
 
         public static JsonObjects.Displacement GetDisplacementsWithTimeStamp(SiteInfo siteInfo, string startTS, string endTS, string id, out string result)
         {
-            // Only spaces are percent-encoded; other reserved characters in startTS or endTS (such
-            // as '+', '&' or '#') go into the query unescaped. For example, "2020-01-01 10:00"
-            // becomes "2020-01-01%2010:00".
+            // startTS and endTS are escaped as query values, so reserved characters in them (such
+            // as '+', '&' or '#') reach the server as they are. For example, "2020-01-01 10:00"
+            // becomes "2020-01-01%2010%3A00".
             var url = (siteInfo.BaseUrl + "instruments/" + id + "/displacement-values/"
-                + "?end_timestamp=" + endTS
-                + "&start_timestamp=" + startTS).Replace(" ", "%20");
+                + "?end_timestamp=" + Uri.EscapeDataString(endTS)
+                + "&start_timestamp=" + Uri.EscapeDataString(startTS)).Replace(" ", "%20");
             var r = GetWebResponce(siteInfo.Username, siteInfo.Password, url);
             result = r;
 
