@@ -8,9 +8,7 @@ namespace DalveRen
     {
         public static string GetDataTest() {
             WebRequest request = WebRequest.Create("http://demo.sensorhub.example:8000/instruments/160561040/");
-            string thisusername = "demo";
-            string thispassword = "demo";
-            request.Credentials = new NetworkCredential(thisusername, thispassword);
+            request.Credentials = new NetworkCredential("demo", "demo");
             request.PreAuthenticate = true;
 
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
