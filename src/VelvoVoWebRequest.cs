@@ -68,8 +68,7 @@ namespace DalveRen
             var url = siteInfo.BaseUrl + "instruments/" + id + "/";
             var r = GetWebResponce(siteInfo.Username, siteInfo.Password, url);
 
-            var result = JsonConvert.DeserializeObject<JsonObjects.Instrument>(r);
-            return result;
+            return JsonConvert.DeserializeObject<JsonObjects.Instrument>(r);
         }
 
         /// <summary>
@@ -92,10 +91,9 @@ namespace DalveRen
         public static JsonObjects.Displacement GetDisplacements(SiteInfo siteInfo, string id, out string result)
         {
             var url = siteInfo.BaseUrl + "instruments/" + id + "/displacement-values/";
-            var r = GetWebResponce(siteInfo.Username, siteInfo.Password, url);
-            result = r;
+            result = GetWebResponce(siteInfo.Username, siteInfo.Password, url);
 
-            return JsonConvert.DeserializeObject<JsonObjects.Displacement>(r);
+            return JsonConvert.DeserializeObject<JsonObjects.Displacement>(result);
         }
 
         public static JsonObjects.Displacement GetDisplacementsWithTimeStamp(SiteInfo siteInfo, string startTS, string endTS, string id, out string result)
@@ -106,10 +104,9 @@ namespace DalveRen
             var url = (siteInfo.BaseUrl + "instruments/" + id + "/displacement-values/"
                 + "?end_timestamp=" + Uri.EscapeDataString(endTS)
                 + "&start_timestamp=" + Uri.EscapeDataString(startTS)).Replace(" ", "%20");
-            var r = GetWebResponce(siteInfo.Username, siteInfo.Password, url);
-            result = r;
+            result = GetWebResponce(siteInfo.Username, siteInfo.Password, url);
 
-            return JsonConvert.DeserializeObject<JsonObjects.Displacement>(r);
+            return JsonConvert.DeserializeObject<JsonObjects.Displacement>(result);
         }
 
         public static System.Collections.Generic.List<JsonObjects.RootInstrument> GetAllInstruments(SiteInfo siteInfo)
@@ -133,10 +130,9 @@ namespace DalveRen
         public static JsonObjects.InstrumentFull GetInstrument(SiteInfo siteInfo, string id, out string result)
         {
             var url = siteInfo.BaseUrl + "instruments/" + id + "/";
-            var r = GetWebResponce(siteInfo.Username, siteInfo.Password, url);
-            result = r;
+            result = GetWebResponce(siteInfo.Username, siteInfo.Password, url);
 
-            return JsonConvert.DeserializeObject<JsonObjects.InstrumentFull>(r);
+            return JsonConvert.DeserializeObject<JsonObjects.InstrumentFull>(result);
         }
 
         /// <summary>
